@@ -115,7 +115,10 @@ namespace Brickwork.Tests
             Assert.False(Shows("固定 檩条 1"));
             Press(); Frames(60); Release();
             Assert.True(Shows("骨架 1/31"));
-            Tap(KeyCode.Delete);
+            // A seat brick under it stays: low on its face, under the pocket.
+            PointAt(Face(32, 1) - new Vector3(0, 0.0225f, 0)); Tap(KeyCode.Delete);
+            Assert.True(Shows("承托着檩条，请先拆除檩条。"));
+            PointAt(onPurlin); Tap(KeyCode.Delete);
             Assert.True(Shows("骨架 0/31"));
             RoofPlan.Part rafter = RoofPlan.Parts[11];
             PointAt((rafter.a + rafter.b) / 2); Press(); Release();

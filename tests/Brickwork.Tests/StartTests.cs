@@ -29,6 +29,15 @@ namespace Brickwork.Tests
         }
 
         [Fact]
+        public void LintelShowsOnceItsBeamCourseIsReady()
+        {
+            // Row 23 bears the north wall's beam course (row 24); the south one waits for row 27.
+            WriteSave("house-v6.json", Rows(24));
+            Open();
+            Assert.Equal(1, Named("Automatic lintel").Count(lintel => lintel.activeSelf));
+        }
+
+        [Fact]
         public void TreeStandsInTheTreeView()
         {
             // The load test's tree view: yaw 14, pitch 24, 15 m from (-1.4, 2.0, 1.0), at 1280 x 800.
