@@ -24,8 +24,8 @@ namespace Brickwork
         /// Eaves at |x| = 2.15 and verges at z = ±1.58, as Workshop's outline draws the finished
         /// roof. A slope has 8 courses; 16 columns of 0.1975 span the 3.16, the outer two verge tiles.
         /// </summary>
-        public const float Eave = 2.15f, Verge = 1.58f;
-        public const int Courses = 8, Columns = 14;
+        const float Eave = 2.15f, Verge = 1.58f;
+        const int Courses = 8, Columns = 14;
         const float Run = Eave / Courses, Column = 2 * Verge / (Columns + 2), Ridge = 0.2f;
         static readonly string[] Slopes = { "西坡", "东坡" }, Ends = { "南", "北" };
         public static readonly List<Part> Parts = Generate();
@@ -34,6 +34,8 @@ namespace Brickwork
         /// tiles centred 0.055 up, where the outline draws the finished roof.
         /// </summary>
         static Vector3 At(float x, float lift, float z) { return new Vector3(x, WallPlan.RoofHeight(x) + lift, z); }
+        // Ids by kind: purlins 0 to 4, rafters 5 to 30, battens 31 to 46, tiles 47 to 270, ridge
+        // tiles 271 to 284, bargeboards 285 to 288, verge tiles 289 to 320, end caps 321 and 322.
         static int Rafter(int slope, int k) { return 5 + slope * 13 + k; }
         static int Batten(int slope, int course) { return 31 + slope * Courses + course; }
         static int Tile(int slope, int course, int column) { return 47 + slope * Courses * Columns + course * Columns + column; }
