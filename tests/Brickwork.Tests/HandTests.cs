@@ -45,6 +45,11 @@ namespace Brickwork.Tests
         {
             WriteSave("house-v6.json", new object[] { new { row = 0, slot = 0 }, new { row = 0, slot = 1 } });
             Open();
+            // A bed of mortar in progress goes first.
+            PointAt(Centre(0, 2)); Press(); Release();
+            Tap(KeyCode.Z, KeyCode.LeftControl);
+            Assert.True(Shows("已取消当前砖的施工。"));
+            Assert.Equal(2, Built);
             Tap(KeyCode.Z, KeyCode.LeftControl);
             Assert.Equal(1, Built);
             Assert.Empty(Named("Brick 0:1"));
@@ -106,6 +111,7 @@ namespace Brickwork.Tests
             Open();
             Click("屋顶");
             Assert.True(Shows("● 屋顶"));
+            Assert.True(Named("檩条 1 guide").Single().activeSelf);
             RoofPlan.Part purlin = RoofPlan.Parts[0];
             // Between the rafters at z = -0.25 and 0, so the click is nearest the purlin.
             Vector3 onPurlin = new Vector3(purlin.a.x, purlin.a.y, -0.125f);
@@ -123,6 +129,8 @@ namespace Brickwork.Tests
             RoofPlan.Part rafter = RoofPlan.Parts[11];
             PointAt((rafter.a + rafter.b) / 2); Press(); Release();
             Assert.True(Shows("先安装：檩条 1"));
+            Click("砌墙");
+            Assert.True(Shows("● 砌墙"));
         }
 
         [Fact]
@@ -135,6 +143,12 @@ namespace Brickwork.Tests
             Assert.True(Vector3.Distance(home, View.transform.position) > 1);
             Tap(KeyCode.Home);
             Assert.True(Vector3.Distance(home, View.transform.position) < 1e-4f);
+            // Shift pans: the camera moves without turning.
+            Vector3 forward = View.transform.rotation * Vector3.forward;
+            Host.Key(KeyCode.LeftShift, true); Host.Button(1, true); Host.Axis("Mouse X", 5); Frames(); Host.Key(KeyCode.LeftShift, false); Release(1);
+            Assert.True(Vector3.Distance(home, View.transform.position) > 0.1f);
+            Assert.True(Vector3.Distance(forward, View.transform.rotation * Vector3.forward) < 1e-4f);
+            Tap(KeyCode.Home);
             // The wheel zooms, but not over the panel.
             Host.Wheel(5); Frames();
             Assert.True(Vector3.Distance(home, View.transform.position) > 1);
