@@ -79,7 +79,7 @@ namespace UnityEngine
             click = null; return true;
         }
         internal static void Quit(int code) { Quitting = true; ExitCode = code; }
-        internal static void Log(string line) { lock (logs) logs.Add(line); }
+        internal static void Log(string line) => logs.Add(line);
         internal static void Send(MonoBehaviour behaviour, string message)
         {
             var key = (behaviour.GetType(), message);
