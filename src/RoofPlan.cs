@@ -36,10 +36,12 @@ namespace Brickwork
         static Vector3 At(float x, float lift, float z) { return new Vector3(x, WallPlan.RoofHeight(x) + lift, z); }
         // Ids by kind: purlins 0 to 4, rafters 5 to 30, battens 31 to 46, tiles 47 to 270, ridge
         // tiles 271 to 284, bargeboards 285 to 288, verge tiles 289 to 320, end caps 321 and 322.
+        static float Side(int slope) { return slope == 0 ? -1 : 1; }
         static int Rafter(int slope, int k) { return 5 + slope * 13 + k; }
         static int Batten(int slope, int course) { return 31 + slope * Courses + course; }
         static int Tile(int slope, int course, int column) { return 47 + slope * Courses * Columns + course * Columns + column; }
-        static int Bargeboard(int slope, int end) { return 271 + Columns + slope * 2 + end; }
+        static int RidgeTile(int k) { return 271 + k; }
+        static int Bargeboard(int slope, int end) { return RidgeTile(Columns) + slope * 2 + end; }
         static int VergeTile(int slope, int end, int course) { return 289 + (slope * 2 + end) * Courses + course; }
         static List<Part> Generate()
         {
@@ -55,13 +57,12 @@ namespace Brickwork
             }
             for (int slope = 0; slope < 2; slope++)
             {
-                float side = slope == 0 ? -1 : 1;
                 // 13 rafters at 0.25 centres from z = -1.5 to 1.5; the outer two are the deeper
                 // edge rafters, their tops flush with the rest.
                 for (int k = 0; k < 13; k++)
                 {
                     bool edge = k == 0 || k == 12; float z = -1.5f + k * .25f, lift = edge ? -.015f : .015f;
-                    Part rafter = Add(parts, 0, Slopes[slope] + "椽子 " + (k + 1), At(side * Eave, lift, z), At(0, lift, z), .03f, .03f);
+                    Part rafter = Add(parts, 0, Slopes[slope] + "椽子 " + (k + 1), At(Side(slope) * Eave, lift, z), At(0, lift, z), .03f, .03f);
                     rafter.edgeRafter = edge; rafter.depth = edge ? .09f : .03f;
                     for (int p = 0; p < 3; p++) rafter.dependencies.Add(slope * 2 + p);
                     // Its foot rests on the top course of wall 2 or 3 wherever the two overlap in z.
@@ -76,7 +77,7 @@ namespace Brickwork
                 for (int c = 0; c < Courses; c++)
                 {
                     // Each batten carries the head of its course, 0.8 of a course up from its foot.
-                    float x = (slope == 0 ? -1 : 1) * (Eave - (c + .8f) * Run);
+                    float x = Side(slope) * (Eave - (c + .8f) * Run);
                     Part batten = Add(parts, 1, Slopes[slope] + "挂瓦条 " + (c + 1), At(x, .036f, -Verge), At(x, .036f, Verge), .012f, .012f);
                     for (int k = 0; k < 13; k++) batten.dependencies.Add(Rafter(slope, k));
                 }
@@ -103,7 +104,7 @@ namespace Brickwork
                 {
                     // 0.16 deep and 0.022 thick, just outside the purlin ends.
                     float z = (end == 0 ? -1 : 1) * (Verge + .011f);
-                    Part board = Add(parts, 4, Slopes[slope] + "博风板 " + Ends[end], At((slope == 0 ? -1 : 1) * Eave, .02f, z), At(0, .02f, z), .16f, .022f);
+                    Part board = Add(parts, 4, Slopes[slope] + "博风板 " + Ends[end], At(Side(slope) * Eave, .02f, z), At(0, .02f, z), .16f, .022f);
                     board.dependencies.Add(Rafter(slope, end == 0 ? 0 : 12));
                 }
             for (int slope = 0; slope < 2; slope++)
@@ -120,7 +121,7 @@ namespace Brickwork
                 // A 0.024 plate across the open end of the ridge.
                 float z = (end == 0 ? -1 : 1) * Verge, outward = end == 0 ? -.024f : .024f;
                 Part cap = Add(parts, 6, "脊瓦封头 " + Ends[end], new Vector3(0, ridgeY, z), new Vector3(0, ridgeY, z + outward), Ridge, .024f);
-                cap.dependencies.AddRange(new[] { 271 + (end == 0 ? 0 : Columns - 1), VergeTile(0, end, Courses - 1), VergeTile(1, end, Courses - 1) });
+                cap.dependencies.AddRange(new[] { RidgeTile(end == 0 ? 0 : Columns - 1), VergeTile(0, end, Courses - 1), VergeTile(1, end, Courses - 1) });
             }
             return parts;
         }
@@ -132,8 +133,7 @@ namespace Brickwork
         // A tile runs from the foot of its course to the head, along the slope; width along z.
         static Part AddTile(List<Part> parts, int kind, int slope, int course, float z, string name)
         {
-            float side = slope == 0 ? -1 : 1;
-            return Add(parts, kind, name, At(side * (Eave - course * Run), .055f, z), At(side * (Eave - (course + 1) * Run), .055f, z), Column, .012f);
+            return Add(parts, kind, name, At(Side(slope) * (Eave - course * Run), .055f, z), At(Side(slope) * (Eave - (course + 1) * Run), .055f, z), Column, .012f);
         }
         public static bool Supported(int id, HashSet<int> bricks, HashSet<int> installed)
         {

@@ -12,15 +12,13 @@ namespace Brickwork
 
         public static Mesh Create(float width, float length, bool ridge)
         {
-            // A field tile dips 0.012 at its middle; a ridge tile is a half round of radius width
-            // / 2. Both are centred on the origin, so the ridge arc runs from -r / 2 to r / 2.
+            // A field tile dips 0.012 at its middle; a ridge tile is a half round of radius width / 2.
             float r = width / 2, thickness = ridge ? 0.015f : 0.012f;
             var profile = new List<Vector2>();
             for (int i = 0; i <= Segments; i++)
             {
                 float u = i / (float)Segments;
-                profile.Add(ridge ? new Vector2(-r * System.MathF.Cos(Mathf.PI * u), r * Mathf.Sin(Mathf.PI * u) - r / 2)
-                    : new Vector2(-r + width * u, -0.012f * Mathf.Sin(Mathf.PI * u)));
+                profile.Add(ridge ? Arc(r, u) : new Vector2(-r + width * u, -0.012f * Mathf.Sin(Mathf.PI * u)));
             }
             var vertices = new List<Vector3>();
             var uvs = new List<Vector2>();
@@ -55,7 +53,7 @@ namespace Brickwork
             var uvs = new List<Vector2>();
             var triangles = new List<int>();
             var rim = new List<Vector2>();
-            for (int i = 0; i <= Segments; i++) rim.Add(new Vector2(-r * System.MathF.Cos(Mathf.PI * i / Segments), r * Mathf.Sin(Mathf.PI * i / Segments) - r / 2));
+            for (int i = 0; i <= Segments; i++) rim.Add(Arc(r, i / (float)Segments));
             // Both faces are fans from the middle of the flat edge, wound in opposite directions.
             for (int face = -1; face <= 1; face += 2)
             {
@@ -70,6 +68,10 @@ namespace Brickwork
                 Quad(vertices, uvs, triangles, At(rim[i], -thickness / 2), At(rim[i + 1], -thickness / 2), At(rim[i + 1], thickness / 2), At(rim[i], thickness / 2));
             return Build("Ridge end cap", vertices, uvs, triangles);
         }
+
+        // The half round of the ridge, from u = 0 at its left foot to 1 at its right, centred on
+        // the origin: it runs from y = -r / 2 to r / 2.
+        static Vector2 Arc(float r, float u) { return new Vector2(-r * System.MathF.Cos(Mathf.PI * u), r * Mathf.Sin(Mathf.PI * u) - r / 2); }
 
         static Vector3 At(Vector2 p, float z) { return new Vector3(p.x, p.y, z); }
 
