@@ -20,10 +20,10 @@ namespace Brickwork
         public static float PurlinX(int i) { return (i - 2) * .75f; }
         public static float PocketBottom(int i) { return RoofHeight(PurlinX(i)) - .15f; }
         /// <summary>
-        /// Example: i = 2 gives pocket bottom 3.37, and (3.37 - 0.22) / 0.075 = 42. i = 0 gives
-        /// 2.65, so row 32.
+        /// Example: i = 2 gives pocket bottom 3.37, and (3.37 - 0.22) / 0.075 = 42, which floats
+        /// make 41.999996, so 0.001 is added before the floor. i = 0 gives 2.65, so row 32.
         /// </summary>
-        public static int SeatRow(int i) { return (int)Math.Floor((PocketBottom(i) - BaseY) / Course); }
+        public static int SeatRow(int i) { return (int)Math.Floor((PocketBottom(i) - BaseY) / Course + .001f); }
         public static bool NearPocket(int r, int s, int i)
         {
             // Only walls 0 and 1. The pocket window is purlin x ± Course, 0.15 wide.

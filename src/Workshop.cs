@@ -22,6 +22,9 @@ namespace Brickwork
         private readonly GameObject[] lintels = new GameObject[2];
         private readonly Dictionary<int, Mesh> cutBricks = new();
         private readonly Dictionary<int, Mesh> gableMeshes = new();
+        // Gable joint meshes are cut at their slot too, so each is kept: slot key 4203 gives 8406
+        // for its bed joint and 8407 for its head joint.
+        private readonly Dictionary<int, Mesh> jointMeshes = new();
         private Camera view;
         private WorkshopSound sound;
         private RoofWorkshop roof;
@@ -429,7 +432,8 @@ namespace Brickwork
                 // old flat course's triangular gap.
                 Vector3 s0 = bed.transform.localScale;
                 bed.transform.localScale = Vector3.one;
-                bed.GetComponent<MeshFilter>().sharedMesh = WorkshopArt.GableBrick(s0, bed.transform.position.x, bed.transform.position.y);
+                if (!jointMeshes.TryGetValue(2 * WallPlan.Key(r, s), out var bedMesh)) jointMeshes.Add(2 * WallPlan.Key(r, s), bedMesh = WorkshopArt.GableBrick(s0, bed.transform.position.x, bed.transform.position.y));
+                bed.GetComponent<MeshFilter>().sharedMesh = bedMesh;
             }
             // Slot 0 gets no head joint, so each row has one fewer head joint than bricks.
             if (s > 0)
@@ -452,7 +456,8 @@ namespace Brickwork
                 {
                     Vector3 s0 = head.transform.localScale;
                     head.transform.localScale = Vector3.one;
-                    head.GetComponent<MeshFilter>().sharedMesh = WorkshopArt.GableBrick(s0, headPos.x, headPos.y);
+                    if (!jointMeshes.TryGetValue(2 * WallPlan.Key(r, s) + 1, out var headMesh)) jointMeshes.Add(2 * WallPlan.Key(r, s) + 1, headMesh = WorkshopArt.GableBrick(s0, headPos.x, headPos.y));
+                    head.GetComponent<MeshFilter>().sharedMesh = headMesh;
                 }
             }
             // Add throws if the slot already has a visual, so a slot must be removed from visuals

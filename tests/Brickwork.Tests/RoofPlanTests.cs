@@ -25,6 +25,10 @@ namespace Brickwork.Tests
             Assert.False(RoofPlan.Supported(0, walls, none));
             walls.UnionWith(RoofPlan.Parts[0].wallSupports);
             Assert.True(RoofPlan.Supported(0, walls, none));
+            // The middle purlin's pocket bottom, 3.37, is row 42's bed: row 42 goes on beside
+            // the pocket before the purlin, row 43 waits for it.
+            HashSet<int> high = Bricks(42);
+            Assert.Contains(Enumerable.Range(0, WallPlan.Slots(42)), s => WallPlan.NearPocket(42, s, 2) && !WallPlan.Automatic(42, s) && WallPlan.CanPlace(high, none, 42, s));
         }
 
         [Fact]
