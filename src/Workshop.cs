@@ -432,8 +432,7 @@ namespace Brickwork
                 // old flat course's triangular gap.
                 Vector3 s0 = bed.transform.localScale;
                 bed.transform.localScale = Vector3.one;
-                if (!jointMeshes.TryGetValue(2 * WallPlan.Key(r, s), out var bedMesh)) jointMeshes.Add(2 * WallPlan.Key(r, s), bedMesh = WorkshopArt.GableBrick(s0, bed.transform.position.x, bed.transform.position.y));
-                bed.GetComponent<MeshFilter>().sharedMesh = bedMesh;
+                bed.GetComponent<MeshFilter>().sharedMesh = JointMesh(2 * WallPlan.Key(r, s), s0, bed.transform.position.x, bed.transform.position.y);
             }
             // Slot 0 gets no head joint, so each row has one fewer head joint than bricks.
             if (s > 0)
@@ -456,8 +455,7 @@ namespace Brickwork
                 {
                     Vector3 s0 = head.transform.localScale;
                     head.transform.localScale = Vector3.one;
-                    if (!jointMeshes.TryGetValue(2 * WallPlan.Key(r, s) + 1, out var headMesh)) jointMeshes.Add(2 * WallPlan.Key(r, s) + 1, headMesh = WorkshopArt.GableBrick(s0, headPos.x, headPos.y));
-                    head.GetComponent<MeshFilter>().sharedMesh = headMesh;
+                    head.GetComponent<MeshFilter>().sharedMesh = JointMesh(2 * WallPlan.Key(r, s) + 1, s0, headPos.x, headPos.y);
                 }
             }
             // Add throws if the slot already has a visual, so a slot must be removed from visuals
@@ -465,6 +463,11 @@ namespace Brickwork
             visuals.Add(WallPlan.Key(r, s), root);
             root.transform.rotation = Rotation(r, s);
             if (animate) StartCoroutine(Settle(root));
+        }
+        private Mesh JointMesh(int key, Vector3 size, float x, float y)
+        {
+            if (!jointMeshes.TryGetValue(key, out var mesh)) jointMeshes.Add(key, mesh = WorkshopArt.GableBrick(size, x, y));
+            return mesh;
         }
         private IEnumerator Settle(GameObject g)
         {
