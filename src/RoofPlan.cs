@@ -90,7 +90,7 @@ namespace Brickwork
                         if (c > 0) tile.dependencies.Add(Tile(slope, c - 1, column));
                     }
             // 14 ridge tiles of 3.16 / 14 ≈ 0.226, each over the top field tiles it overlaps in z.
-            float ridgeLength = 2 * Verge / Columns, ridgeY = WallPlan.RoofHeight(0) + .075f;
+            float ridgeLength = 2 * Verge / Columns, ridgeY = WallPlan.RoofHeight(0) + WallPlan.Course;
             for (int k = 0; k < Columns; k++)
             {
                 float z0 = -Verge + k * ridgeLength, z1 = z0 + ridgeLength;

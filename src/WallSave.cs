@@ -12,7 +12,7 @@ namespace Brickwork
         /// <summary>
         /// Linear gable: 3.52 at x = 0, falling 0.48 per metre to 2.62 at |x| = 1.875.
         /// </summary>
-        public static float RoofHeight(float x) { return 3.52f - .9f + GableRise * (1 - Math.Abs(x) / GableHalfWidth); }
+        public static float RoofHeight(float x) { return 3.52f - GableRise + GableRise * (1 - Math.Abs(x) / GableHalfWidth); }
         public static bool Legacy(WallSave save) { return save != null && save.version == 2 && save.plan == "cottage-4x3-v1"; }
         /// <summary>
         /// i = 0..4 gives x = -1.5, -0.75, 0, 0.75, 1.5.

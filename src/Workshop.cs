@@ -69,19 +69,19 @@ namespace Brickwork
             var cell = WallPlan.Get(r, s);
             // Rows are 0.075 high starting at 0.22, and the centre sits half a course up; row 2
             // gives 0.22 + 0.15 + 0.0375 = 0.4075.
-            return new Vector3(cell.x, 0.22f + r * 0.075f + 0.0375f, cell.z);
+            return new Vector3(cell.x, WallPlan.BaseY + r * WallPlan.Course + 0.0375f, cell.z);
         }
         private Quaternion Rotation(int r, int s) => Quaternion.Euler(0, WallPlan.Get(r, s).Turn ? 90 : 0, 0);
         /// <summary>
         /// The 0.01 taken off the cell width leaves room for the head joint between neighbours.
         /// </summary>
-        private Vector3 Size(int r, int s) => new(WallPlan.CellWidth(r, s) - 0.01f, 0.065000005f, 0.115f);
+        private Vector3 Size(int r, int s) => new(WallPlan.CellWidth(r, s) - WallPlan.Joint, WallPlan.Course - WallPlan.Joint, WallPlan.Depth);
         private Mesh BrickMesh(int r, int s)
         {
             // Rows below 32 are plain courses whose meshes depend only on width, so one mesh is
             // shared per width. Rows 32 and up are gable courses cut to the roof line, so each
             // slot gets its own mesh.
-            if (r < 32)
+            if (r < WallPlan.BaseRows)
             {
                 // The width is turned into an integer key in millionths, so a 0.23 width becomes
                 // 230000 and small float noise does not create separate meshes.
@@ -111,7 +111,7 @@ namespace Brickwork
             Mesh mesh = BrickMesh(r, s);
             brick.GetComponent<MeshFilter>().sharedMesh = mesh;
             BoxCollider box = brick.GetComponent<BoxCollider>();
-            if (r < 32)
+            if (r < WallPlan.BaseRows)
             {
                 box.size = Size(r, s);
                 return;
@@ -293,7 +293,7 @@ namespace Brickwork
         private void UpdateWork()
         {
             // Row 44 and above lie past the plan, so the preview and work input stay off there.
-            bool pointerOpen = !OverUI() && !Input.GetMouseButton(1) && !Input.GetMouseButton(2) && row < 44;
+            bool pointerOpen = !OverUI() && !Input.GetMouseButton(1) && !Input.GetMouseButton(2) && row < WallPlan.Rows;
             // The preview shows a thin mortar bed first, then the brick to place.
             ghost.SetActive(pointerOpen && phase != Phase.Press && (wet >= 0 || target >= 0));
             int s = wet >= 0 ? wet % 100 : target;
@@ -303,7 +303,7 @@ namespace Brickwork
                 ghost.transform.rotation = Rotation(row, s);
                 // Before placement the preview is a 0.003 thin slab showing the bed; once the bed
                 // is done it becomes the brick mesh at one scale.
-                ghost.transform.localScale = phase == Phase.Place ? Size(row, s) : new Vector3(Size(row, s).x, 0.003f, 0.115f);
+                ghost.transform.localScale = phase == Phase.Place ? Size(row, s) : new Vector3(Size(row, s).x, 0.003f, WallPlan.Depth);
                 if (phase == Phase.Place)
                 {
                     ghost.GetComponent<MeshFilter>().sharedMesh = BrickMesh(row, s);
@@ -424,9 +424,9 @@ namespace Brickwork
             var marker = brick.AddComponent<BrickMarker>(); marker.Row = r; marker.Slot = s;
             // The bed joint sits at the underside of the brick, half its 0.065 height below the
             // centre.
-            var bed = WorkshopArt.Box("Bed joint", Centre(r, s) - Vector3.up * 0.065000005f / 2, new(WallPlan.CellWidth(r, s), 0.010f, 0.1104f), mortarMat, root.transform);
+            var bed = WorkshopArt.Box("Bed joint", Centre(r, s) - Vector3.up * (WallPlan.Course - WallPlan.Joint) / 2, new(WallPlan.CellWidth(r, s), WallPlan.Joint, 0.1104f), mortarMat, root.transform);
             Destroy(bed.GetComponent<Collider>());
-            if (r >= 32)
+            if (r >= WallPlan.BaseRows)
             {
                 // Keep the mortar at the actual pitched underside, not floating in the
                 // old flat course's triangular gap.
@@ -439,8 +439,8 @@ namespace Brickwork
             {
                 // Head joint on the left edge of the brick.
                 Vector3 headPos = Centre(r, s) - Vector3.right * (WallPlan.CellWidth(r, s) / 2);
-                float headHeight = 0.065000005f;
-                if (r >= 32)
+                float headHeight = WallPlan.Course - WallPlan.Joint;
+                if (r >= WallPlan.BaseRows)
                 {
                     float bottom = Centre(r, s).y - headHeight / 2f;
                     // On gable rows the head joint is clipped 0.005 below the roof line at its
@@ -449,9 +449,9 @@ namespace Brickwork
                     headHeight = Mathf.Max(0.001f, top - bottom);
                     headPos.y = bottom + headHeight / 2f;
                 }
-                var head = WorkshopArt.Box("Head joint", headPos, new(0.01f, headHeight, 0.1104f), mortarMat, root.transform);
+                var head = WorkshopArt.Box("Head joint", headPos, new(WallPlan.Joint, headHeight, 0.1104f), mortarMat, root.transform);
                 Destroy(head.GetComponent<Collider>());
-                if (r >= 32)
+                if (r >= WallPlan.BaseRows)
                 {
                     Vector3 s0 = head.transform.localScale;
                     head.transform.localScale = Vector3.one;
@@ -505,7 +505,7 @@ namespace Brickwork
             teal.SetColor("_BaseColor", new(0.32f, 0.62f, 0.72f));
             var amber = new Material(teal);
             amber.SetColor("_BaseColor", new(0.95f, 0.64f, 0.2f));
-            float bottom = 0.22f, eaves = bottom + 2.4f;
+            float bottom = WallPlan.BaseY, eaves = bottom + 2.4f;
             Vector3[] corners = { new(-2, bottom, -1.5f), new(2, bottom, -1.5f), new(2, bottom, 1.5f), new(-2, bottom, 1.5f) };
             for (int i = 0; i < 4; i++)
             {
@@ -523,19 +523,19 @@ namespace Brickwork
                 OutlineLine(top, ridgeSouth, teal);
                 OutlineLine(top2, ridgeNorth, teal);
                 foreach (float z in new[] { -1.4375f, 1.4375f })
-                    OutlineLine(new(side * 1.875f, eaves, z), new(0, WallPlan.RoofHeight(0), z), amber);
+                    OutlineLine(new(side * WallPlan.GableHalfWidth, eaves, z), new(0, WallPlan.RoofHeight(0), z), amber);
             }
             // Outline the two wall openings and prepare a hidden lintel over each.
             for (int g = 0; g < 2; g++)
             {
                 // Opening 0 reaches down to the base, while opening 1 starts 0.9 higher.
-                float z = g == 0 ? -1.502f : 1.502f, sill = bottom + (g == 0 ? 0f : 0.90000004f);
-                float top = bottom + WallPlan.BeamRow(g) * 0.075f;
+                float z = g == 0 ? -1.502f : 1.502f, sill = bottom + (g == 0 ? 0f : 12 * WallPlan.Course);
+                float top = bottom + WallPlan.BeamRow(g) * WallPlan.Course;
                 Vector3 a = new(-0.5f, sill, z), b = new(0.5f, sill, z), c = new(0.5f, top, z), d = new(-0.5f, top, z);
                 OutlineLine(a, b, amber); OutlineLine(b, c, amber); OutlineLine(c, d, amber); OutlineLine(d, a, amber);
                 // The lintel sits one course above the top of the opening, 1.5 wide so it bears on
                 // the wall either side of the 1.0 gap.
-                lintels[g] = WorkshopArt.Box("Automatic lintel", new(0, top + 0.0375f, g == 0 ? -1.4375f : 1.4375f), new(1.5f, 0.075f, 0.115f), mortarMat);
+                lintels[g] = WorkshopArt.Box("Automatic lintel", new(0, top + 0.0375f, g == 0 ? -1.4375f : 1.4375f), new(1.5f, WallPlan.Course, WallPlan.Depth), mortarMat);
                 lintels[g].SetActive(false);
             }
         }
@@ -545,7 +545,7 @@ namespace Brickwork
         {
             // Automatic pieces are added before open targets are listed, so a slot that just
             // became supported is filled first instead of being offered to the player.
-            for (int r = 0; r < 44; r++)
+            for (int r = 0; r < WallPlan.Rows; r++)
                 for (int s = 0; s < WallPlan.Slots(r); s++)
                     if (!placed.Contains(WallPlan.Key(r, s)) && WallPlan.Automatic(r, s) && WallPlan.CanPlace(placed, roof.Installed, r, s))
                     {
@@ -562,7 +562,7 @@ namespace Brickwork
             foreach (var line in outline) line.SetActive(showGuides);
             // A lintel is shown only once the wall plan reports that its beam course is ready.
             for (int g = 0; g < 2; g++) lintels[g].SetActive(WallPlan.BeamReady(placed, g));
-            for (int r = 0; r < 44; r++)
+            for (int r = 0; r < WallPlan.Rows; r++)
                 for (int s = 0; s < WallPlan.Slots(r); s++)
                     if (!placed.Contains(WallPlan.Key(r, s)) && WallPlan.CanPlace(placed, roof.Installed, r, s) && !WallPlan.Automatic(r, s))
                     {
@@ -677,7 +677,7 @@ namespace Brickwork
             int before = placed.Count;
             // Quick build stops as soon as any purlin can be installed, so timber is always placed
             // by hand at that stop.
-            for (int r = 0; r < 44 && !ReadyPurlin(); r++)
+            for (int r = 0; r < WallPlan.Rows && !ReadyPurlin(); r++)
                 for (int s = 0; s < WallPlan.Slots(r) && !ReadyPurlin(); s++)
                 {
                     int code = WallPlan.Key(r, s);
@@ -714,7 +714,7 @@ namespace Brickwork
                 if (ReadyPurlin())
                 {
                     SetInstantBricks(true);
-                    for (int r = 32; r < 44; r++) for (int s = 0; s < WallPlan.Slots(r); s++)
+                    for (int r = WallPlan.BaseRows; r < WallPlan.Rows; r++) for (int s = 0; s < WallPlan.Slots(r); s++)
                             if (!WallPlan.CanPlace(placed, roof.Installed, r, s) && InstantBrick(r, s)) throw new Exception("Instant mode bypassed purlin gate");
                     SetInstantBricks(false);
                     int currentWall = placed.Count; QuickBuildWalls(); if (placed.Count != currentWall) throw new Exception("Quick build bypassed timber stop");
@@ -909,7 +909,7 @@ namespace Brickwork
                 Debug.Log("EXISTING_HOUSE_SAVE_COMPATIBLE");
             }
             // Lay the lower courses directly; the gable courses are built by hand below.
-            for (int r = 0; r < 32; r++)
+            for (int r = 0; r < WallPlan.BaseRows; r++)
                 for (int s = 0; s < WallPlan.Slots(r); s++) { placed.Add(WallPlan.Key(r, s)); Spawn(r, s, false); }
             RebuildGuides();
 
@@ -919,7 +919,7 @@ namespace Brickwork
             while (placed.Count < WallPlan.Total || roof.Installed.Count < RoofPlan.Parts.Count)
             {
                 int before = placed.Count + roof.Installed.Count;
-                for (int r = 32; r < 44; r++) for (int s = 0; s < WallPlan.Slots(r); s++)
+                for (int r = WallPlan.BaseRows; r < WallPlan.Rows; r++) for (int s = 0; s < WallPlan.Slots(r); s++)
                     if (!placed.Contains(WallPlan.Key(r, s)) && WallPlan.CanPlace(placed, roof.Installed, r, s))
                     {
                         if (WallPlan.Automatic(r, s)) throw new Exception("Small fragment requires player");
