@@ -122,14 +122,14 @@ namespace Brickwork
                 {
                     // Picks the local side facing endSign along world z, so the downstand hangs on
                     // the outer edge.
-                    float lengthwise = Vector3.Dot(item.transform.right, Vector3.forward * part.endSign) > 0 ? 1f : -1f;
-                    GameObject notch = WorkshopArt.Box("Edge tile downstand", Vector3.zero, new Vector3(0.018f, 0.1f, Vector3.Distance(part.a, part.b)),
+                    float outerSide = Vector3.Dot(item.transform.right, Vector3.forward * part.endSign) > 0 ? 1f : -1f;
+                    GameObject downstand = WorkshopArt.Box("Edge tile downstand", Vector3.zero, new Vector3(0.018f, 0.1f, Vector3.Distance(part.a, part.b)),
                         item.GetComponent<MeshRenderer>().sharedMaterial, item.transform);
                     // Half the width minus half the 0.018 downstand thickness keeps its outer face
                     // flush with the tile edge.
-                    notch.transform.localPosition = new Vector3(lengthwise * (part.width / 2 - 0.009f), -0.045f, 0);
-                    notch.transform.localRotation = Quaternion.identity;
-                    if (collider) notch.AddComponent<RoofMarker>().Id = id; else UnityEngine.Object.Destroy(notch.GetComponent<Collider>());
+                    downstand.transform.localPosition = new Vector3(outerSide * (part.width / 2 - 0.009f), -0.045f, 0);
+                    downstand.transform.localRotation = Quaternion.identity;
+                    if (collider) downstand.AddComponent<RoofMarker>().Id = id; else UnityEngine.Object.Destroy(downstand.GetComponent<Collider>());
                 }
                 if (collider) { item.AddComponent<MeshCollider>().sharedMesh = tileMesh; item.AddComponent<RoofMarker>().Id = id; }
             }

@@ -97,24 +97,24 @@ namespace Brickwork
                 }
                 for (int w = 0; w < 4; w++)
                 {
-                    bool largeClamp = w >= 2;
-                    float a = largeClamp ? -1.5f : -2, b = -a;
+                    bool turned = w >= 2;
+                    float a = turned ? -1.5f : -2, b = -a;
                     // Walls 2 and 3 offset on the opposite parity to walls 0 and 1, so courses
                     // alternate at the corners.
-                    if (largeClamp ? r % 2 == 0 : r % 2 == 1) { a += .125f; b -= .125f; }
+                    if (turned ? r % 2 == 0 : r % 2 == 1) { a += .125f; b -= .125f; }
                     for (float x = a; x < b - .0001f; x += Pitch)
                     {
-                        float y = Math.Min(x + Pitch, b);
+                        float end = Math.Min(x + Pitch, b);
                         // Openings ±0.5 wide, widened to ±0.75 on beam rows 28 and 24, which
                         // matches Beam width 1.5.
-                        float clampHalf = (w == 0 && r < 28) || (w == 1 && r >= GableRows && r < 24) ? .5f
+                        float openingHalf = (w == 0 && r < 28) || (w == 1 && r >= GableRows && r < 24) ? .5f
                             : (w == 0 && r == 28) || (w == 1 && r == 24) ? .75f : 0;
-                        if (clampHalf > 0 && x < clampHalf && y > -clampHalf)
+                        if (openingHalf > 0 && x < openingHalf && end > -openingHalf)
                         {
-                            if (x < -clampHalf) Add(rows[r], w, x, -clampHalf);
-                            if (y > clampHalf) Add(rows[r], w, clampHalf, y);
+                            if (x < -openingHalf) Add(rows[r], w, x, -openingHalf);
+                            if (end > openingHalf) Add(rows[r], w, openingHalf, end);
                         }
-                        else Add(rows[r], w, x, y);
+                        else Add(rows[r], w, x, end);
                     }
                 }
                 // Key packs the slot as r * 100 + s, so a row needs fewer than 100 slots.

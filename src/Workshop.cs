@@ -119,7 +119,7 @@ namespace Brickwork
             // The box is disabled before Destroy because Destroy only takes effect at the end of
             // the frame, and raycasts in the meantime would still hit it.
             box.enabled = false;
-            UnityEngine.Object.Destroy(box);
+            Destroy(box);
             // An empty mesh cannot back a MeshCollider, so a fully cut gable piece is left without
             // one and cannot be picked for removal.
             if (mesh.vertexCount > 0) brick.AddComponent<MeshCollider>().sharedMesh = mesh;
@@ -430,9 +430,9 @@ namespace Brickwork
             {
                 // Keep the mortar at the actual pitched underside, not floating in the
                 // old flat course's triangular gap.
-                Vector3 s0 = bed.transform.localScale;
+                Vector3 size = bed.transform.localScale;
                 bed.transform.localScale = Vector3.one;
-                bed.GetComponent<MeshFilter>().sharedMesh = JointMesh(2 * WallPlan.Key(r, s), s0, bed.transform.position.x, bed.transform.position.y);
+                bed.GetComponent<MeshFilter>().sharedMesh = JointMesh(2 * WallPlan.Key(r, s), size, bed.transform.position.x, bed.transform.position.y);
             }
             // Slot 0 gets no head joint, so each row has one fewer head joint than bricks.
             if (s > 0)
@@ -453,9 +453,9 @@ namespace Brickwork
                 Destroy(head.GetComponent<Collider>());
                 if (r >= WallPlan.BaseRows)
                 {
-                    Vector3 s0 = head.transform.localScale;
+                    Vector3 size = head.transform.localScale;
                     head.transform.localScale = Vector3.one;
-                    head.GetComponent<MeshFilter>().sharedMesh = JointMesh(2 * WallPlan.Key(r, s) + 1, s0, headPos.x, headPos.y);
+                    head.GetComponent<MeshFilter>().sharedMesh = JointMesh(2 * WallPlan.Key(r, s) + 1, size, headPos.x, headPos.y);
                 }
             }
             // Add throws if the slot already has a visual, so a slot must be removed from visuals
@@ -526,17 +526,17 @@ namespace Brickwork
                     OutlineLine(new(side * WallPlan.GableHalfWidth, eaves, z), new(0, WallPlan.RoofHeight(0), z), amber);
             }
             // Outline the two wall openings and prepare a hidden lintel over each.
-            for (int g = 0; g < 2; g++)
+            for (int wall = 0; wall < 2; wall++)
             {
                 // Opening 0 reaches down to the base, while opening 1 starts 0.9 higher.
-                float z = g == 0 ? -1.502f : 1.502f, sill = bottom + (g == 0 ? 0f : 12 * WallPlan.Course);
-                float top = bottom + WallPlan.BeamRow(g) * WallPlan.Course;
+                float z = wall == 0 ? -1.502f : 1.502f, sill = bottom + (wall == 0 ? 0f : 12 * WallPlan.Course);
+                float top = bottom + WallPlan.BeamRow(wall) * WallPlan.Course;
                 Vector3 a = new(-0.5f, sill, z), b = new(0.5f, sill, z), c = new(0.5f, top, z), d = new(-0.5f, top, z);
                 OutlineLine(a, b, amber); OutlineLine(b, c, amber); OutlineLine(c, d, amber); OutlineLine(d, a, amber);
                 // The lintel sits one course above the top of the opening, 1.5 wide so it bears on
                 // the wall either side of the 1.0 gap.
-                lintels[g] = WorkshopArt.Box("Automatic lintel", new(0, top + 0.0375f, g == 0 ? -1.4375f : 1.4375f), new(1.5f, WallPlan.Course, WallPlan.Depth), mortarMat);
-                lintels[g].SetActive(false);
+                lintels[wall] = WorkshopArt.Box("Automatic lintel", new(0, top + 0.0375f, wall == 0 ? -1.4375f : 1.4375f), new(1.5f, WallPlan.Course, WallPlan.Depth), mortarMat);
+                lintels[wall].SetActive(false);
             }
         }
         // Automatic pieces are filled in as soon as they are supported;
@@ -561,7 +561,7 @@ namespace Brickwork
             guides.Clear(); availableBricks.Clear();
             foreach (var line in outline) line.SetActive(showGuides);
             // A lintel is shown only once the wall plan reports that its beam course is ready.
-            for (int g = 0; g < 2; g++) lintels[g].SetActive(WallPlan.BeamReady(placed, g));
+            for (int wall = 0; wall < 2; wall++) lintels[wall].SetActive(WallPlan.BeamReady(placed, wall));
             for (int r = 0; r < WallPlan.Rows; r++)
                 for (int s = 0; s < WallPlan.Slots(r); s++)
                     if (!placed.Contains(WallPlan.Key(r, s)) && WallPlan.CanPlace(placed, roof.Installed, r, s) && !WallPlan.Automatic(r, s))
@@ -862,16 +862,16 @@ namespace Brickwork
         {
             // The test view is rendered off-screen at a fixed 1280 by 800, and the previous active
             // target is restored afterwards.
-            var target = new RenderTexture(1280, 800, 24);
+            var texture = new RenderTexture(1280, 800, 24);
             var previous = RenderTexture.active;
-            view.targetTexture = target; view.Render();
-            RenderTexture.active = target;
+            view.targetTexture = texture; view.Render();
+            RenderTexture.active = texture;
             var image = new Texture2D(1280, 800, TextureFormat.RGB24, false);
             image.ReadPixels(new Rect(0, 0, 1280, 800), 0, 0);
             image.Apply();
             System.IO.File.WriteAllBytes(path, image.EncodeToPNG());
-            view.targetTexture = null; RenderTexture.active = previous; target.Release();
-            UnityEngine.Object.Destroy(target); UnityEngine.Object.Destroy(image);
+            view.targetTexture = null; RenderTexture.active = previous; texture.Release();
+            Destroy(texture); Destroy(image);
         }
         private IEnumerator LoadTest()
         {

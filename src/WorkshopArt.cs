@@ -170,10 +170,10 @@ namespace Brickwork
             var triangles = new List<int>();
             // Each profile is a closed outline in the brick's x-y plane. Fans assume it is convex
             // and wound consistently.
-            foreach (var output in WallPlan.Profiles(size.x, size.y, centreX, centreY))
+            foreach (var points in WallPlan.Profiles(size.x, size.y, centreX, centreY))
             {
                 var profile = new List<Vector2>();
-                foreach (var p in output) profile.Add(new Vector2(p.x, p.y));
+                foreach (var p in points) profile.Add(new Vector2(p.x, p.y));
                 // The back face (-1) reverses the fan winding so both caps face outward.
                 for (int face = -1; face <= 1; face += 2)
                 {
