@@ -424,7 +424,7 @@ namespace Brickwork
             var marker = brick.AddComponent<BrickMarker>(); marker.Row = r; marker.Slot = s;
             // The bed joint sits at the underside of the brick, half its 0.065 height below the
             // centre.
-            var bed = WorkshopArt.Box("Bed joint", Centre(r, s) - Vector3.up * (WallPlan.Course - WallPlan.Joint) / 2, new(WallPlan.CellWidth(r, s), WallPlan.Joint, 0.1104f), mortarMat, root.transform);
+            var bed = WorkshopArt.Box("Bed joint", Centre(r, s) - Vector3.up * Size(r, s).y / 2, new(WallPlan.CellWidth(r, s), WallPlan.Joint, 0.1104f), mortarMat, root.transform);
             Destroy(bed.GetComponent<Collider>());
             if (r >= WallPlan.BaseRows)
             {
@@ -439,7 +439,7 @@ namespace Brickwork
             {
                 // Head joint on the left edge of the brick.
                 Vector3 headPos = Centre(r, s) - Vector3.right * (WallPlan.CellWidth(r, s) / 2);
-                float headHeight = WallPlan.Course - WallPlan.Joint;
+                float headHeight = Size(r, s).y;
                 if (r >= WallPlan.BaseRows)
                 {
                     float bottom = Centre(r, s).y - headHeight / 2f;
